@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace ExpApp.Controls
+{
+    public class AdControlViewHome : View
+    {
+        public AdControlViewHome()
+        {
+        }
+    }
+}

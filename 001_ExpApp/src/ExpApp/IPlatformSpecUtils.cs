@@ -1,0 +1,9 @@
+using ExpApp;
+
+namespace ExpApp
+{
+    public interface IPlatformSpecUtils
+    {
+        float GetNativeSize(float size);
+    }
+}

@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace ExpApp
+{
+    public interface IToastAlert
+    {
+        void DisplayToastAlert(string message, bool isLongDuration);
+    }
+}

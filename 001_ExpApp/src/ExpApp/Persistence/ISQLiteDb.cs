@@ -1,0 +1,9 @@
+using SQLite;
+
+namespace ExpApp.Persistence
+{ 
+    public interface ISQLiteDb
+    { 
+        SQLiteAsyncConnection GetConnection(); 
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.IO;
+using SQLite;
+using ExpApp.Persistence;
+
+namespace ExpApp.Droid.Persistence
+{
+    public class SQLiteDb : ISQLiteDb
+    {
+        public SQLiteAsyncConnection GetConnection()
+        {
+            var documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            var path = Path.Combine(documentsPath, "MySQLite.db3");
+			return new SQLiteAsyncConnection(path, true);
+		}
+    }
+}
