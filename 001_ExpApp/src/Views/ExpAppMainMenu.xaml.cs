@@ -1,6 +1,5 @@
 using ExpApp.Controls;
 using Microsoft.Identity.Client;
-using ReceiptProcessor.Helper;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -11,6 +11,7 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Java.Util.Zip;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ExpApp.Droid.ShareAndroid))]
 namespace ExpApp.Droid
 {
 	public class ShareAndroid : IShare

@@ -2,6 +2,7 @@ using Android.Content;
 using Android.Views;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ExpApp.Droid.ToastAlert_Android))]
 namespace ExpApp.Droid
 {
     public class ToastAlert_Android : IToastAlert

@@ -8,6 +8,7 @@ using Android.Widget;
 using Android.Graphics;
 using Android.OS;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ExpApp.Droid.Utilities_Android))]
 namespace ExpApp.Droid
 {
     public class Utilities_Android : IPlatformSpecUtils

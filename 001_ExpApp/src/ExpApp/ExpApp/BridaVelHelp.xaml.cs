@@ -1,4 +1,3 @@
-using ExpApp.Services;
 using System;
 using Xamarin.Essentials;
 using Xamarin.Forms;

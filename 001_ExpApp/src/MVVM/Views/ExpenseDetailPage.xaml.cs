@@ -645,7 +645,7 @@ namespace ExpApp
                             DataManager.ExtractedStagingFileName);
                         string imageFileName = "ExpAppImage_" + _inputID.ToString() + "." + extension;
                         string imageFolderPath = Path.Combine(DataManager.DeviceFolderName, "ExpApp");
-                        _ = await DataManager.WriteFile(imageFolderPath, imageFileName, readFileContent);
+                        await DataManager.WriteFile(imageFolderPath, imageFileName, readFileContent);
                         _inputImageReference = Path.Combine(imageFolderPath, imageFileName);
 
                         DataManager.UpdatedImageReferenceList.Clear();
@@ -668,7 +668,7 @@ namespace ExpApp
                             byte[] readFileContent = await DataManager.ReadFile(DataManager.ExtractedStagingFolderPath,
                                 "Pro_" + DataManager.ExtractedStagingFileName);
                             string imageFileName = "Pro_ExpAppImage_" + _inputID.ToString() + ".jpg";
-                            _ = await DataManager.WriteFile(Path.Combine(DataManager.DeviceFolderName,
+                            await DataManager.WriteFile(Path.Combine(DataManager.DeviceFolderName,
                                 "ExpApp"), imageFileName, readFileContent);
                             File.Delete(stagingProcessedFilePath);
                         }

@@ -3,6 +3,7 @@ using System.IO;
 using SQLite;
 using ExpApp.Persistence;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ExpApp.Droid.Persistence.SQLiteDb))]
 namespace ExpApp.Droid.Persistence
 {
     public class SQLiteDb : ISQLiteDb

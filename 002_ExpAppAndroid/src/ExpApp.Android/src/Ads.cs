@@ -10,6 +10,16 @@ using ExpApp.Controls;
 using ExpApp.Droid;
 using Plugin.CurrentActivity;
 
+[assembly: ExportRenderer(typeof(AdControlViewCharts), typeof(AdViewRendererCharts))]
+[assembly: ExportRenderer(typeof(AdControlViewGroupImport), typeof(AdViewRendererGroupImport))]
+[assembly: ExportRenderer(typeof(AdControlViewExpenseEntries), typeof(AdViewRendererExpenseEntry))]
+[assembly: ExportRenderer(typeof(AdControlViewSettings), typeof(AdViewRendererSettings))]
+[assembly: ExportRenderer(typeof(AdControlViewHelp), typeof(AdViewRendererHelp))]
+[assembly: ExportRenderer(typeof(AdControlViewCategories), typeof(AdViewRendererCategories))]
+[assembly: ExportRenderer(typeof(AdControlViewExpenseDetails), typeof(AdViewRendererExpenseDetails))]
+[assembly: ExportRenderer(typeof(AdControlViewUserAccount), typeof(AdViewRendererUserAccount))]
+[assembly: ExportRenderer(typeof(AdControlViewReceiptGroups), typeof(AdViewRendererReceiptGroups))]
+[assembly: ExportRenderer(typeof(AdControlViewHome), typeof(AdViewRendererHome))]
 namespace ExpApp.Droid
 {
     public class AdViewRendererCharts : ViewRenderer<AdControlViewCharts, AdView>

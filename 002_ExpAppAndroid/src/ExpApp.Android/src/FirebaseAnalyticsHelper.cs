@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Firebase.Analytics;
 using Plugin.CurrentActivity;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ExpApp.Droid.FirebaseAnalyticsHelper))]
 namespace ExpApp.Droid
 {
     public class FirebaseAnalyticsHelper : IFirebaseAnalyticsHelper

@@ -63,6 +63,7 @@ namespace ExpApp.Droid
         }
     }
 
+    [Application]
     public class MainApplication : Android.App.Application
     {
         public MainApplication(IntPtr handle, JniHandleOwnership transer) : base(handle, transer){}
