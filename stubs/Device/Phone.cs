@@ -384,7 +384,10 @@ namespace BridaVelDevice
                     break;
                 case Xamarin.Forms.Image image:
                     string file = (image.Source as FileImageSource)?.File;
-                    screen.Append("image ").Append(image.StyleId).Append(": ").Append(string.IsNullOrEmpty(file) ? "none" : file).Append('\n');
+                    screen.Append(image.StyleId == null ? "image: " : "image " + image.StyleId + ": ").Append(string.IsNullOrEmpty(file) ? "none" : file).Append('\n');
+                    break;
+                case ContentView zoom when zoom.GestureRecognizers.Count > 0 && zoom.Content != null:
+                    screen.Append("zoom: x").Append(zoom.Content.Scale.ToString("0.##", CultureInfo.InvariantCulture)).Append('\n');
                     break;
                 case View view when Xamarin.Forms.Platform.Android.RendererRegistry.HasRenderer(view):
                     screen.Append("[banner height ").Append(view.HeightRequest.ToString(CultureInfo.InvariantCulture)).Append("]\n");
@@ -455,7 +458,7 @@ namespace BridaVelDevice
             switch (verb)
             {
                 case "tap":
-                    ToolbarItem tool = page.ToolbarItems.FirstOrDefault(t => Same(ToolbarName(t), rest));
+                    ToolbarItem tool = page.ToolbarItems.FirstOrDefault(t => Same(ToolbarName(t), rest) || Same(Path.GetFileNameWithoutExtension(ToolbarName(t)), rest));
                     if (tool != null)
                     {
                         tool.Activate();
@@ -570,7 +573,7 @@ namespace BridaVelDevice
 
         static bool Same(string a, string b)
         {
-            return a != null && string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+            return a != null && string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -13,7 +13,11 @@ namespace BridaVelDevice
             while (!phone.Quitted && (line = Console.ReadLine()) != null)
             {
                 Console.WriteLine("> " + line);
-                Console.Write(phone.Do(line));
+                string screen = phone.Do(line);
+                if (!phone.Quitted)
+                {
+                    Console.Write(screen);
+                }
             }
             if (!phone.Quitted)
             {
