@@ -68,7 +68,7 @@ namespace BridaVelDevice
             AndroidDevice.AnalyticsEvent = (name, bundle) => Event("analytics: " + name +
                 (bundle == null ? "" : " {" + string.Join(", ", bundle.KeySet().Select(k => k + "=" + bundle.GetString(k))) + "}"));
             EssentialsDevice.OpenBrowser = uri => Event("browser: " + uri);
-            EssentialsDevice.ComposeEmail = mail => Event("email: to " + string.Join("; ", mail.To ?? new List<string>()) +
+            EssentialsDevice.ComposeEmail = Environment.GetEnvironmentVariable("DEVICE_EMAIL") == "none" ? null : mail => Event("email: to " + string.Join("; ", mail.To ?? new List<string>()) +
                 ", subject \"" + mail.Subject + "\", body \"" + mail.Body + "\"");
             EssentialsDevice.PickFiles = () => Ask<IEnumerable<string>>("file pick: paths separated by ';' (empty = cancel)", null, null,
                 line => line.Length == 0 ? null : line.Split(';').Select(p => p.Trim()).Where(p => p.Length > 0).ToList());
