@@ -598,7 +598,7 @@ namespace ExpApp
 
                 // Remove image file and refresh _expenseEntryList
                 string imageFileName = "ExpAppImage_" + expenseEntry.ID.ToString() + ".jpg";
-                string filePath = Path.Combine(DataManager.DeviceFolderName, Path.Combine("ExpApp", imageFileName));
+                string filePath = expenseEntry.ImageReference;
                 if (!String.IsNullOrEmpty(filePath))
                 {
                     File.Delete(filePath);
