@@ -5,14 +5,6 @@ namespace ExpApp.Tests
 {
     public class GroupsReceiptsCategoriesTests : PhoneTest
     {
-        // A fresh phone is a fresh process: the app's static flags start as declared.
-        public GroupsReceiptsCategoriesTests()
-        {
-            DataManager.SelectedExpenseCategoryName = ExpAppDefaults.NoCategoryAttribute;
-            DataManager.LaunchGroupFromMenu = false;
-            DataManager.FirstEntry = false;
-        }
-
         string AddGroup(string name)
         {
             return Do("tap plus.webp", "type InputExpenseGroupName " + name, "tap check.webp");

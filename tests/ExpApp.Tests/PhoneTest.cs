@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BridaVelDevice;
 using ExpApp;
 using Xunit;
@@ -15,9 +16,18 @@ namespace ExpApp.Tests
     {
         protected readonly Phone Phone;
 
+        static readonly Dictionary<FieldInfo, object> FirstState = typeof(DataManager)
+            .GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => !f.IsLiteral && !f.IsInitOnly)
+            .ToDictionary(f => f, f => f.GetValue(null));
+
         protected PhoneTest()
         {
             string folder = Path.Combine(Path.GetTempPath(), "bridavel-tests", Guid.NewGuid().ToString("N"));
+            // a new phone is a new process: the app's static state starts as the first test found it
+            foreach (var field in FirstState)
+            {
+                field.Key.SetValue(null, field.Value);
+            }
             Phone = Phone.Start(folder);
             Assert.Contains("alert \"Welcome\"", Phone.Screen);
             Do("OK");

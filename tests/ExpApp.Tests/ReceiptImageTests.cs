@@ -7,12 +7,6 @@ namespace ExpApp.Tests
 {
     public class ReceiptImageTests : PhoneTest
     {
-        // The app remembers the last category in a static, which outlives a test's phone (a category of another database).
-        public ReceiptImageTests()
-        {
-            DataManager.SelectedExpenseCategoryName = ExpAppDefaults.NoCategoryAttribute;
-        }
-
         string ImageFile(string name)
         {
             return Path.Combine(FilesFolder, "ExpApp", name);
