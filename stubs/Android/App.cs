@@ -37,6 +37,11 @@ namespace Android.App
             OnResume();
         }
 
+        public void PerformPause()
+        {
+            OnPause();
+        }
+
         protected virtual void OnCreate(Bundle savedInstanceState) { }
 
         public virtual void OnCreate(Bundle savedInstanceState, PersistableBundle persistentState)
@@ -47,6 +52,8 @@ namespace Android.App
         protected virtual void OnStart() { }
 
         protected virtual void OnResume() { }
+
+        protected virtual void OnPause() { }
 
         public virtual void OnBackPressed() { }
 

@@ -60,6 +60,30 @@ namespace BridaVelDevice
 
             ExpApp.AuthManager.HttpClientFactory = SignIn.SignInStandIn.Install(DataFolder);
             ExpApp.AuthManager.RedirectUri = SignIn.SignInStandIn.RedirectUri;
+            SignIn.SignInStandIn.BrowserShown = (shown, policy) =>
+            {
+                var done = new ManualResetEventSlim();
+                _loop.Post(_ =>
+                {
+                    try
+                    {
+                        if (shown)
+                        {
+                            Event("browser: sign-in " + policy);
+                            Activity?.PerformPause();
+                        }
+                        else
+                        {
+                            Activity?.PerformResume();
+                        }
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                }, null);
+                done.Wait(TimeSpan.FromSeconds(10));
+            };
 
             _loop = new MainLoop(e => Event("[crash] " + e));
             AndroidDevice.StartActivity = StartActivity;

@@ -44,6 +44,28 @@ namespace Xamarin.Forms.Platform.Android
         {
             RendererRegistry.CreateRenderers(page, this);
         }
+
+        // as AppCompat Forms does by default: the page disappears when another activity covers this one and appears again on return
+        bool paused;
+
+        protected override void OnPause()
+        {
+            paused = true;
+            ShownPage()?.SendDisappearing();
+        }
+
+        protected override void OnResume()
+        {
+            if (!paused) return;
+            paused = false;
+            ShownPage()?.SendAppearing();
+        }
+
+        static Page ShownPage()
+        {
+            Page page = Application.Current?.MainPage;
+            return page is NavigationPage navigationPage ? navigationPage.CurrentPage : page;
+        }
     }
 
     public class ElementChangedEventArgs<TElement> : EventArgs where TElement : Element
