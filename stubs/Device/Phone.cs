@@ -60,6 +60,14 @@ namespace BridaVelDevice
 
             ExpApp.AuthManager.HttpClientFactory = SignIn.SignInStandIn.Install(DataFolder);
             ExpApp.AuthManager.RedirectUri = SignIn.SignInStandIn.RedirectUri;
+            // MSAL keeps its token cache on the phone (as MSAL for Android does), in the device's data folder
+            string tokenCache = Path.Combine(DataFolder, "msal-cache.bin");
+            ExpApp.AuthManager.AuthenticationClient.UserTokenCache.SetBeforeAccess(args =>
+                args.TokenCache.DeserializeMsalV3(File.Exists(tokenCache) ? File.ReadAllBytes(tokenCache) : null, true));
+            ExpApp.AuthManager.AuthenticationClient.UserTokenCache.SetAfterAccess(args =>
+            {
+                if (args.HasStateChanged) File.WriteAllBytes(tokenCache, args.TokenCache.SerializeMsalV3());
+            });
             SignIn.SignInStandIn.BrowserShown = (shown, policy) =>
             {
                 var done = new ManualResetEventSlim();
