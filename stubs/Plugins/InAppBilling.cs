@@ -93,7 +93,6 @@ namespace Plugin.InAppBilling
                 }
                 var purchase = new InAppBillingPurchase
                 {
-                    Id = "GPA." + Guid.NewGuid().ToString("N").Substring(0, 16),
                     ProductId = productId,
                     PurchaseToken = Guid.NewGuid().ToString("N"),
                     ItemType = itemType,
@@ -111,7 +110,7 @@ namespace Plugin.InAppBilling
             lock (held)
             {
                 int removed = held.RemoveAll(p => p.ProductId == productId && p.State == PurchaseState.Purchased
-                    && (p.PurchaseToken == transactionIdentifier || p.Id == transactionIdentifier));
+                    && p.PurchaseToken == transactionIdentifier);
                 return Task.FromResult(removed > 0);
             }
         }
@@ -137,26 +136,18 @@ namespace Plugin.InAppBilling
 
     public enum ItemType
     {
-        InAppPurchase,
-        Subscription
+        InAppPurchase
     }
 
     public enum PurchaseState
     {
         Purchased,
         Canceled,
-        Refunded,
-        Purchasing,
-        Failed,
-        Restored,
-        Deferred,
-        PaymentPending,
-        Unknown
+        PaymentPending
     }
 
     public class InAppBillingPurchase
     {
-        public string Id { get; set; }
         public string ProductId { get; set; }
         public string PurchaseToken { get; set; }
         public ItemType ItemType { get; set; }
@@ -169,19 +160,12 @@ namespace Plugin.InAppBilling
         BillingUnavailable,
         PaymentInvalid,
         PaymentNotAllowed,
-        ProductRequestFailed,
-        RestoreFailed,
         ServiceUnavailable,
         InvalidProduct,
         UserCancelled,
         ItemUnavailable,
-        GeneralError,
         AlreadyOwned,
-        NotOwned,
-        DeveloperError,
-        ServiceDisconnected,
-        ServiceTimeout,
-        FeatureNotSupported
+        ServiceDisconnected
     }
 
     public class InAppBillingPurchaseException : Exception
