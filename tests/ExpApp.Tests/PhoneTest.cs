@@ -20,6 +20,12 @@ namespace ExpApp.Tests
             .GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => !f.IsLiteral && !f.IsInitOnly)
             .ToDictionary(f => f, f => f.GetValue(null));
 
+        static PhoneTest()
+        {
+            // the backend outlives the phones of a run, not the run
+            Environment.SetEnvironmentVariable("MOBILE_SERVICES_STORE", Path.Combine(Path.GetTempPath(), "bridavel-tests", "backend-" + Guid.NewGuid().ToString("N")));
+        }
+
         protected PhoneTest()
         {
             string folder = Path.Combine(Path.GetTempPath(), "bridavel-tests", Guid.NewGuid().ToString("N"));
