@@ -30,6 +30,10 @@ namespace SignIn
             esac
             device return
             hostport=${redirect#http://}; hostport=${hostport%%/*}; port=${hostport##*:}
+            # .NET's HttpListener can fail on a connection that comes while it starts: post once it listens
+            hex=$(printf '%04X' "$port")
+            for i in $(seq 200); do cat /proc/net/tcp /proc/net/tcp6 2>/dev/null | awk -v p=":$hex" '$2 ~ p"$" && $4 == "0A" { f = 1 } END { exit !f }' && break; sleep 0.05; done
+            sleep 0.1
             for i in $(seq 200); do
               if (exec 3<>"/dev/tcp/localhost/$port" &&
                   printf 'POST / HTTP/1.1\r\nHost: %s\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: %d\r\nConnection: close\r\n\r\n%s' "$hostport" "${#body}" "$body" >&3 &&
