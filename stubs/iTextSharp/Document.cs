@@ -86,7 +86,8 @@ namespace iTextSharp.text
         internal float? AbsoluteX { get; private set; }
         internal float? AbsoluteY { get; private set; }
 
-        // JPEG and PNG go to the PDF as they are; other formats (BMP, GIF, ...) are converted to PNG
+        // JPEG (3 components) and PNG go to the PDF as they are; other formats (BMP, GIF, ...) and grayscale or CMYK JPEGs,
+        // which PdfSharpCore draws as RGB, are converted to PNG
         public static Image GetInstance(string filename)
         {
             var data = File.ReadAllBytes(filename);
@@ -95,7 +96,7 @@ namespace iTextSharp.text
             {
                 throw new IOException(filename + " is not a recognized imageformat.");
             }
-            if (format.Name != "JPEG" && format.Name != "PNG")
+            if (format.Name != "PNG" && (format.Name != "JPEG" || info.PixelType.BitsPerPixel != 24))
             {
                 using var image = ImageSharpImage.Load(data);
                 using var png = new MemoryStream();
