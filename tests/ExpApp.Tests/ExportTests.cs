@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -122,17 +123,26 @@ namespace ExpApp.Tests
         [Fact]
         public void ReminderToastOnceADayForMoreThanThreeReceipts()
         {
-            OpenNewGroup();
-            AddReceipt("One", "1");
-            AddReceipt("Two", "2");
-            Assert.DoesNotContain("toast:", AddReceipt("Three", "3"));
-            Assert.Contains("toast: Remember to export your receipts regularly.", AddReceipt("Four", "4"));
-            string today = DateTime.Today.ToString("MM/dd/yyyy");
-            Assert.Equal(today, Scalar<string>("SELECT ItemValue FROM ParameterData WHERE ItemAttribute = 'ExportReminderDate'"));
+            // a phone whose date separator is a dot
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CreateSpecificCulture("de-DE");
+            try
+            {
+                OpenNewGroup();
+                AddReceipt("One", "1");
+                AddReceipt("Two", "2");
+                Assert.DoesNotContain("toast:", AddReceipt("Three", "3"));
+                Assert.Contains("toast: Remember to export your receipts regularly.", AddReceipt("Four", "4"));
+                string today = DateTime.Today.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+                Assert.Equal(today, Scalar<string>("SELECT ItemValue FROM ParameterData WHERE ItemAttribute = 'ExportReminderDate'"));
 
-            Assert.DoesNotContain("toast:", Do("back", "row 2"));
-            DataManager.DatabaseConnection.ExecuteAsync("UPDATE ParameterData SET ItemValue = ? WHERE ItemAttribute = 'ExportReminderDate'", DateTime.Today.AddDays(-1).ToString("MM/dd/yyyy")).Wait();
-            Assert.Contains("toast: Remember to export your receipts regularly.", Do("back", "row 2"));
+                Assert.DoesNotContain("toast:", Do("back", "row 2"));
+                DataManager.DatabaseConnection.ExecuteAsync("UPDATE ParameterData SET ItemValue = ? WHERE ItemAttribute = 'ExportReminderDate'", DateTime.Today.AddDays(-1).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)).Wait();
+                Assert.Contains("toast: Remember to export your receipts regularly.", Do("back", "row 2"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
         }
 
         [Fact]

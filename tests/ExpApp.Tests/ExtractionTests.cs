@@ -181,6 +181,15 @@ namespace ExpApp.Tests
             Assert.Equal(amount, await EntryParser.RunParseAndExtractAmount(Words(words)));
         }
 
+        // on a phone whose decimal separator is a comma, the receipt's decimal point stays a decimal point
+        [Fact]
+        public async Task AmountRulesOnACommaDecimalPhone()
+        {
+            Country("Malaysia", "10.0");
+            CultureInfo.CurrentCulture = CultureInfo.CreateSpecificCulture("de-DE");
+            Assert.Equal("1234,5", await EntryParser.RunParseAndExtractAmount(Words("Grand Total RM 1,234.50")));
+        }
+
         [Theory]
         [InlineData("Malaysia", "19.0", "GST 6% 7.00", 100, "7")]
         [InlineData("Malaysia", "19.0", "SST 6.10 GST 7.00", 100, "7")]

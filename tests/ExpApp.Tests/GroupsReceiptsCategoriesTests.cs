@@ -99,6 +99,7 @@ namespace ExpApp.Tests
             Assert.Contains("picker InputExpenseCategoryPickList: Fuel", Do("row 1"));
             Do("tap check.webp");
             Assert.Equal("Fuel", Scalar<string>("SELECT Category FROM ExpenseEntry"));
+            Assert.Equal(8, DataManager.GetMaxID("ExpenseCategory").Result);
 
             Do("row 1", "pick InputExpenseCategoryPickList + (Add Category)");
             Do("hold 2 Edit", "type InputExpenseCategoryName Petrol", "tap check.webp");

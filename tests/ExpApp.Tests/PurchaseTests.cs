@@ -144,6 +144,20 @@ namespace ExpApp.Tests
             BillingDevice.NextAnswer = PurchaseState.Purchased;
             Assert.Equal("110", Available(Do("tap Purchase", "OK")));
             Assert.Equal(110, TotalCredits());
+
+            // the backend cannot save the user's record: the page shows no credits the backend does not hold
+            string unwritable = Path.Combine(Environment.GetEnvironmentVariable("MOBILE_SERVICES_STORE"), "mobile-backend.example", "RegisteredUser.json.tmp");
+            Directory.CreateDirectory(unwritable);
+            try
+            {
+                BillingDevice.NextAnswer = PurchaseState.Purchased;
+                Assert.Contains("alert \"Purchase\": BridaVel encountered an error. Your Extraction Credits could not be updated.", Do("tap Purchase", "OK"));
+                Assert.Equal("110", Available(Do("OK")));
+            }
+            finally
+            {
+                Directory.Delete(unwritable);
+            }
         }
 
         [Fact]

@@ -58,6 +58,8 @@ namespace ExpApp.Tests
         [InlineData("English Language Receipt", "20.5", "19", "Tax Rate cannot be less than 1% or more than 20%", "entry InputTaxRate: 10.0")]
         [InlineData("English Language Receipt", "12", "9.9", "Tolerance Range cannot be less than 10% or more than 25%", "entry InputTaxToleranceRange: 19.0")]
         [InlineData("English Language Receipt", "12", "25.5", "Tolerance Range cannot be less than 10% or more than 25%", "entry InputTaxToleranceRange: 19.0")]
+        [InlineData("English Language Receipt", "", "19", "Tax Rate cannot be less than 1% or more than 20%", "entry InputTaxRate: 10.0")]
+        [InlineData("English Language Receipt", "12", "abc", "Tolerance Range cannot be less than 10% or more than 25%", "entry InputTaxToleranceRange: 19.0")]
         [InlineData("English Language Receipt", "1", "10", "You have selected English Language Receipt", "entry InputTaxRate: 1")]
         [InlineData("English Language Receipt", "20", "25", "You have selected English Language Receipt", "entry InputTaxToleranceRange: 25")]
         public void SettingsTickRefusesRatesOutsideTheRules(string country, string rate, string tolerance, string alert, string shown)
@@ -193,6 +195,8 @@ namespace ExpApp.Tests
             Do("type InputTaxRate 20.5", "tap check.webp");
             Assert.Contains("Tax Rate cannot be less than 1% or more than 20%", Do("Yes"));
             Assert.Contains("entry InputTaxRate: 10.0", Do("OK"));
+            Do("type InputTaxRate abc", "tap check.webp");
+            Assert.Contains("Tax Rate cannot be less than 1% or more than 20%", Do("Yes"));
             Assert.Equal("12.5", Param("TaxRate"));
         }
     }

@@ -83,7 +83,7 @@ namespace ExpApp
 
             if (_expenseEntryList != null)
             {
-                string todayDate_str = DateTime.Today.ToString("MM/dd/yyyy");
+                string todayDate_str = DateTime.Today.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                 todayDate = await Task.Run(() => DateTime.Parse(todayDate_str, CultureInfo.CreateSpecificCulture("en-US")));
 
                 string exportReminderDate_str = await ParameterDataHelper.GetParameterData(

@@ -343,7 +343,7 @@ public static async Task<List<ExpenseAttributeValue>> ExtractAttributeValue(Cogn
 					    computedValue = 0;
 					    try
 					    {
-						    computedValue = Double.Parse(computedValueString);
+						    computedValue = Double.Parse(computedValueString, CultureInfo.InvariantCulture);
 					    }
 					    catch { }
 

@@ -241,7 +241,7 @@ namespace ExpApp
                 idCol = "ID";
             }
 
-            string sQLString = "SELECT " + idCol + " FROM " + iDTable;
+            string sQLString = "SELECT " + idCol + " AS ID FROM " + iDTable;
 
             List<ExpenseID> idList = await DataManager.DatabaseConnection.QueryAsync<ExpenseID>(sQLString);
 

@@ -48,7 +48,7 @@ namespace ExpApp
 
         async void Handle_TickActivated (object sender, EventArgs e)
         {
-            double taxRate         = Convert.ToDouble (InputTaxRate.Text);
+            Double.TryParse (InputTaxRate.Text, out double taxRate);   // not a number: 0, refused below
             double selectedTaxRate = taxRate;
 
             foreach ( var receiptCountryData in ExpAppDefaults.ReceiptCountryList )
@@ -79,7 +79,7 @@ namespace ExpApp
                 }
             }
 
-            double taxToleranceRange = Convert.ToDouble (InputTaxToleranceRange.Text);
+            Double.TryParse (InputTaxToleranceRange.Text, out double taxToleranceRange);   // not a number: 0, refused below
             if ( taxToleranceRange < ExpAppDefaults.MinTaxToleranceRangeValue  || taxToleranceRange > ExpAppDefaults.MaxTaxToleranceRangeValue )
             {
                 await DisplayAlert ("Settings", "Tax Processing Tolerance Range cannot be less than " + ExpAppDefaults.MinTaxToleranceRangeValue.ToString () + "% or more than " + ExpAppDefaults.MaxTaxToleranceRangeValue.ToString () + "% for tax extraction to run optimally. Default Tax Tolerance Range being reassigned.", "OK");

@@ -232,10 +232,16 @@ namespace ExpApp
 
                 ToggleRunningIndicator(true, "Updating your Extraction Credits...");
 
-                await DataManager.UserManager.SaveRegisteredUserAsync(registeredUser, false, claimRecord);
+                bool isUpdateSuccessful = await DataManager.UserManager.SaveRegisteredUserAsync(registeredUser, false, claimRecord);
 
                 ToggleRunningIndicator(false, string.Empty);
 
+                if (!isUpdateSuccessful)
+                {
+                    await DisplayAlert("Purchase", "BridaVel encountered an error. Your Extraction Credits could not be updated.", "OK");
+
+                    return;
+                }
 
                 // Show updated available credits
                 var currentAvailableScanCredits = registeredUser.TotalScanCredits - registeredUser.UsedScanCredits;

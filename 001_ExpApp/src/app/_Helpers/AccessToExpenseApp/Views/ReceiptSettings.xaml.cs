@@ -88,7 +88,7 @@ namespace ExpApp
         {
             if (!await DisplayAlert("Settings", "You have selected " + _receiptCountry + ". Is this correct?", "Yes", "No")) return;
 
-            double taxRate = Convert.ToDouble(InputTaxRate.Text);
+            Double.TryParse(InputTaxRate.Text, out double taxRate); // not a number: 0, refused below
             double selectedTaxRate = taxRate;
 
             foreach (var item in ExpAppDefaults.ReceiptCountryList)
