@@ -40,6 +40,7 @@ namespace BridaVelDevice
         readonly MainLoop _loop;
         readonly List<Prompt> _prompts = new List<Prompt>();
         readonly List<string> _events = new List<string>();
+        readonly List<Activity> _activities = new List<Activity>();   // the task's back stack, last on top
 
         Phone(string dataFolder)
         {
@@ -227,7 +228,13 @@ namespace BridaVelDevice
 
         void StartActivity(Type type)
         {
+            // an activity marked NoHistory leaves the back stack when another starts
+            if (Activity?.GetType().GetCustomAttribute<ActivityAttribute>()?.NoHistory == true)
+            {
+                _activities.Remove(Activity);
+            }
             var activity = (Activity)Activator.CreateInstance(type);
+            _activities.Add(activity);
             Activity = activity;
             activity.PerformCreate(null);
             activity.PerformResume();
@@ -251,6 +258,21 @@ namespace BridaVelDevice
             {
                 Event("intent: " + intent.Action);
             }
+        }
+
+        // Back on an activity's first page finishes it: the activity under it resumes, or the app is closed.
+        void FinishActivity()
+        {
+            Activity.PerformPause();
+            _activities.Remove(Activity);
+            Activity = _activities.LastOrDefault();
+            if (Activity == null)
+            {
+                Event("app closed");
+                Quit();
+                return;
+            }
+            Activity.PerformResume();
         }
 
         Task<T> Ask<T>(string text, string[] buttons, string cancel, Func<string, T> convert)
@@ -589,7 +611,8 @@ namespace BridaVelDevice
                 case "back":
                     if (page.Navigation.NavigationStack.Count < 2)
                     {
-                        throw new DeviceException("nothing to go back to");
+                        FinishActivity();
+                        return;
                     }
                     page.Navigation.PopAsync();
                     return;

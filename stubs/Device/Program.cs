@@ -14,7 +14,7 @@ namespace BridaVelDevice
             {
                 Console.WriteLine("> " + line);
                 string screen = phone.Do(line);
-                if (!phone.Quitted)
+                if (line.Trim() != "quit")
                 {
                     Console.Write(screen);
                 }

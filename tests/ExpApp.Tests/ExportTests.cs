@@ -96,7 +96,7 @@ namespace ExpApp.Tests
             OpenGroupWithThreeReceipts();
             string screen = Export("Entries(csv) & receipts(pdf)");
 
-            Assert.Contains("share \"ExpApp Export\": text/csv|application/pdf " + Stem + ".pdf, " + Stem + ".csv", screen);
+            Assert.Contains("share \"ExpApp Export\": */* " + Stem + ".pdf, " + Stem + ".csv", screen);
             Assert.Equal(4, File.ReadAllLines(Stem + ".csv").Length);
             var pdf = PdfReader.Open(Stem + ".pdf", PdfDocumentOpenMode.ReadOnly);
             Assert.Equal(1, pdf.PageCount);
@@ -114,9 +114,17 @@ namespace ExpApp.Tests
             Assert.DoesNotContain("share", screen);
             Assert.Empty(Directory.GetFiles(FilesFolder, "ExpApp_*"));
 
-            // No receipt image to place: the PDF has no pages, and ShareAndroid's error is shown instead of sharing
+            // No receipt image to place: the PDF's one page says so, and both files are shared
+            string stem = Path.Combine(FilesFolder, "ExpApp_DefaultGroup");
             screen = Export("Entries(csv) & receipts(pdf)");
-            Assert.Contains("alert \"Export\": The document has no pages.", screen);
+            Assert.Contains("share \"ExpApp Export\": */* " + stem + ".pdf, " + stem + ".csv", screen);
+            Assert.Equal(1, PdfReader.Open(stem + ".pdf", PdfDocumentOpenMode.ReadOnly).PageCount);
+
+            // ShareAndroid's error is shown instead of sharing
+            File.Delete(stem + ".zip");
+            Directory.CreateDirectory(stem + ".zip");
+            screen = Export("Entries(csv) & receipts(pdf)");
+            Assert.Contains("alert \"Export\": ", screen);
             Assert.DoesNotContain("share", screen);
         }
 
@@ -148,6 +156,8 @@ namespace ExpApp.Tests
         [Fact]
         public void CsvFieldsDropCommasAndNameImagesByMerchantAndDate()
         {
+            // a phone whose decimal separator is a comma writes the same file
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CreateSpecificCulture("fr-FR");
             var entries = new List<ExpenseEntry>
             {
                 new ExpenseEntry { ExpenseGroupName = "A,B", Merchant = "Ali's Cafe, Ltd", Category = "Food, Drink", Notes = "x,y,z",
@@ -156,6 +166,7 @@ namespace ExpApp.Tests
             };
             string csv = Path.Combine(FilesFolder, "rules.csv");
             new ShareAndroid().CreateOutputFiles(entries, csv, csv + ".zip", csv + ".pdf", "CSV", out bool ok, out string error);
+            CultureInfo.DefaultThreadCurrentCulture = null;
 
             Assert.True(ok, error);
             Assert.Equal(new[]

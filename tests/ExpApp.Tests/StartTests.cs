@@ -16,6 +16,9 @@ namespace ExpApp.Tests
             Assert.Equal(6, Scalar<int>("SELECT COUNT(*) FROM ParameterData"));
             Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM OCRSettings"));
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Phone.DataFolder, "Documents", "MySQLite.db3")));
+
+            // back on Home closes the app; the splash screen does not start it again
+            Assert.Equal("app closed\n", Do("back"));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using Android.Content;
@@ -75,6 +76,7 @@ namespace ExpApp.Droid
 				outputTextFile.WriteLine(csvLine);
 
 				var imagePosition = 1;
+				var imageAdded = false;
 
 				foreach (var expenseEntry in expenseEntryList)
 				{
@@ -166,6 +168,7 @@ namespace ExpApp.Droid
 
 									image.SetAbsolutePosition(pdfxpos, pdfypos);
 									pdfDoc.Add(image);
+									imageAdded = true;
 
 									ColumnText.ShowTextAligned(pdfWriter.DirectContent, iTextSharp.text.Element.ALIGN_CENTER, new Phrase(imageFileZipEntry), imgxpos, imgypos, 0);
 
@@ -214,7 +217,7 @@ namespace ExpApp.Droid
 					}
 					// Create the text file entry
 					var delimiter = ",";
-					var textFileLine = entryGroup + delimiter + expenseEntry.ExpenseDate.ToString("dd/MM/yyyy") + delimiter + entryMerchant + delimiter + entryCategory + delimiter + expenseEntry.Amount.ToString() + delimiter + expenseEntry.GstVat.ToString() + delimiter + entryNote + delimiter + entryFileName;
+					var textFileLine = entryGroup + delimiter + expenseEntry.ExpenseDate.ToString("dd/MM/yyyy") + delimiter + entryMerchant + delimiter + entryCategory + delimiter + expenseEntry.Amount.ToString(CultureInfo.InvariantCulture) + delimiter + expenseEntry.GstVat.ToString(CultureInfo.InvariantCulture) + delimiter + entryNote + delimiter + entryFileName;
 					outputTextFile.WriteLine(textFileLine);
 
 
@@ -228,6 +231,11 @@ namespace ExpApp.Droid
 				{
 					pdfDoc.NewPage();
 					pdfDoc.Add(new Paragraph("dummy"));
+				}
+				else if (!imageAdded)
+				{
+					// A PDF needs a page
+					pdfDoc.Add(new Paragraph("No receipt image"));
 				}
 
 				pdfDoc.Close();
@@ -310,7 +318,8 @@ namespace ExpApp.Droid
 					return;
 				}
 				fileMIMEString = GetMIMEType(exportTextFilePath);
-				fileMIMEString = fileMIMEString + "|" + GetMIMEType(exportPDFFilePath);
+				// One type for both files: the type they share, else any
+				fileMIMEString = fileMIMEString == GetMIMEType(exportPDFFilePath) ? fileMIMEString : "*/*";
 
 				// Now add both in reverse order
 				Java.IO.File fileWithinAppSpaceTF = new Java.IO.File(exportTextFilePath);

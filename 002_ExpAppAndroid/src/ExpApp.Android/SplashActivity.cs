@@ -8,7 +8,7 @@ using Android.Util;
 
 namespace ExpApp.Droid
 {
-    [Activity(Label = "BridaVel", Icon = "@drawable/BridaVel", Theme = "@style/BridaVel.Splash", MainLauncher = true)]
+    [Activity(Label = "BridaVel", Icon = "@drawable/BridaVel", Theme = "@style/BridaVel.Splash", MainLauncher = true, NoHistory = true)]
     public class SplashActivity : AppCompatActivity
     {
 		static readonly string TAG = "X:" + typeof(SplashActivity).Name;
