@@ -603,9 +603,9 @@ namespace ExpApp
             if (DataManager.ExpenseEntryNewRecord)
             {
                 // New Expense Entry Record
-                if (maxID == 999999)
+                if (maxID == DataManager.NoID)
                 {
-                    _inputID = 0;
+                    _inputID = DataManager.FirstID;
                 }
                 else
                 {

@@ -152,9 +152,9 @@ namespace ExpApp
 
                                 int expenseEntryMaxID = await DataManager.GetMaxID("ExpenseEntry");
 
-                                if (expenseEntryMaxID == 999999)
+                                if (expenseEntryMaxID == DataManager.NoID)
                                 {
-                                    _iD = 0;
+                                    _iD = DataManager.FirstID;
                                 }
                                 else
                                 {
