@@ -90,11 +90,11 @@ namespace ExpApp
             }
 
             sQLString = "SELECT COUNT(*) FROM ParameterData";
-            int scanCreditTableResultCount = await DatabaseConnection.ExecuteScalarAsync<int>(sQLString);
+            int parameterDataTableResultCount = await DatabaseConnection.ExecuteScalarAsync<int>(sQLString);
 
-            if (scanCreditTableResultCount == 0)
+            if (parameterDataTableResultCount == 0)
             {
-                await ExpAppDefaults.InitializeHardwareData(false);
+                await ExpAppDefaults.InitializeParameterData(false);
             }
 
             sQLString = "SELECT COUNT(*) FROM ExpenseCategory";

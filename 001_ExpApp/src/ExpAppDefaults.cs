@@ -79,7 +79,7 @@ namespace ExpApp // PROD: this is ExpApp
             new ParameterData { ItemAttribute = IAPProductIDAttribute, ItemValue = IAPProductID }
           };
 
-        public static async Task InitializeHardwareData(bool recreateTables)
+        public static async Task InitializeParameterData(bool recreateTables)
         {
             // reset the Parameters table if recreate Table with default _parameterDataList
             if (recreateTables)

@@ -253,7 +253,7 @@ namespace ExpApp
             
             await ExpAppDefaults.InitializeExpenseCategories (true);
             
-            await ExpAppDefaults.InitializeHardwareData (true);
+            await ExpAppDefaults.InitializeParameterData (true);
             
             await ExpAppDefaults.CreateDefaultExpenseGroup (true);
             
@@ -285,7 +285,7 @@ namespace ExpApp
             CurrentActivityDisplay.Text = "Reseting database and filesystem....";
             await Task.Run(() => ExpAppDefaults.ResetDatabaseAndFiles());
             await Task.Run(() => ExpAppDefaults.InitializeExpenseCategories (true));
-            await Task.Run(() => ExpAppDefaults.InitializeHardwareData (true));
+            await Task.Run(() => ExpAppDefaults.InitializeParameterData (true));
             await Task.Run(() => ExpAppDefaults.CreateDefaultExpenseGroup (true));
             
             CurrentActivityDisplay.Text = "";
