@@ -51,8 +51,8 @@ public static async Task<TaxData> GetTaxData()
         storedTaxToleranceRange = taxRateData.ItemValue;
     }
 
-    double taxRate = Convert.ToDouble(ExpAppDefaults.DefaultTaxRateValue);
-    double taxToleranceRange = Convert.ToDouble(ExpAppDefaults.DefaultTaxToleranceRangeValue);
+    double taxRate = Convert.ToDouble(ExpAppDefaults.DefaultTaxRateValue) / 100.0;
+    double taxToleranceRange = Convert.ToDouble(ExpAppDefaults.DefaultTaxToleranceRangeValue) / 100.0;
     try
     {
         taxRate = Convert.ToDouble(storedTaxRate) / 100.0;

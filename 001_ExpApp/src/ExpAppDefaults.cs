@@ -177,7 +177,7 @@ namespace ExpApp // PROD: this is ExpApp
             }
         }
 
-        public static async void ClearTempFiles()
+        public static async Task ClearTempFiles()
         {
             // clear all temp files from database file access
             DeleteFolderFiles(DeviceFolderName, "ExpApp_*.zip");

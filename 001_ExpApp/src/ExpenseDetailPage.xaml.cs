@@ -656,7 +656,7 @@ namespace ExpApp
                     catch (Exception)
                     {
                         _ = await DisplayAlert("Image Error", MessageHelper.ImageRetakeReloadMessage, "OK");
-                        return true;
+                        return false;
                     }
 
                     string stagingProcessedFilePath = Path.Combine(DataManager.ExtractedStagingFolderPath,
@@ -675,7 +675,7 @@ namespace ExpApp
                         catch (Exception)
                         {
                             _ = await DisplayAlert("Image Error", MessageHelper.ImageRetakeReloadMessage, "OK");
-                            return true;
+                            return false;
                         }
                     }
                 }

@@ -477,7 +477,7 @@ namespace ExpApp
                 DataManager.OutputFileType["CSV"],
                 DataManager.OutputFileType["CSVZIP"],
                 DataManager.OutputFileType["CSVPDF"]);
-            if (action == "Cancel")
+            if (action == "Cancel" || string.IsNullOrEmpty(action))
             {
                 return;
             }

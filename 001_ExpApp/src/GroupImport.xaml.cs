@@ -220,7 +220,7 @@ namespace ExpApp
                             }
                             catch
                             {
-                                // no error action has been set
+                                await DisplayAlert("Group Import", archiveImage.FileName + " could not be imported.", "OK");
                             }
 
                         }
@@ -234,7 +234,7 @@ namespace ExpApp
                 // performance improvement - update the expense entry count outside the loop
                 await DataManager.UpdateExpenseEntryCount(_expenseGroupName);
 
-                ToggleRunningIndicator(true, string.Empty);
+                ToggleRunningIndicator(false, string.Empty);
 
             }
             catch

@@ -197,6 +197,7 @@ namespace ExpApp.Tests
         [InlineData("Malaysia", "19.0", "GST 4.00", 100, "4")]
         [InlineData("Malaysia", "19.0", "GST 11.00", 100, "0.00")]
         [InlineData("Malaysia", "19.0", "GST No 6.00", 100, "0.00")]
+        [InlineData("Malaysia", "", "GST 11.00", 100, "0.00")]
         [InlineData("Malaysia", "19.0", "ST 6.00", 100, "6")]
         [InlineData("Indonesia", "19.0", "PPN 5.000", 55000, "5000")]
         public async Task TaxRules(string country, string tolerance, string words, double amount, string tax)

@@ -77,6 +77,20 @@ namespace ExpApp.Tests
             Assert.Contains("label: No receipt image", Do("row 1"));
         }
 
+        // An image that cannot be saved keeps the receipt open with what was entered
+        [Fact]
+        public void ReceiptWhoseImageCannotBeSavedStaysOpen()
+        {
+            NewReceipt();
+            Directory.CreateDirectory(ImageFile("ExpAppImage_0.png"));
+            Do("tap LoadImage", DataFile("receipt.png"), "type InputMerchant Kedai");
+            Assert.Contains("alert \"Image Error\": " + ExpApp.MessageHelper.ImageRetakeReloadMessage, Do("tap check.webp"));
+            Assert.StartsWith("== Enter Receipt ==", Do("OK"));
+            Directory.Delete(ImageFile("ExpAppImage_0.png"));
+            Do("tap check.webp");
+            Assert.Equal("Kedai", Scalar<string>("SELECT Merchant FROM ExpenseEntry"));
+        }
+
         [Fact]
         public void PinchZoomsAndDoubleTapMaximizesOrRecenters()
         {
@@ -94,8 +108,9 @@ namespace ExpApp.Tests
             Do("tap Receipt Groups", "OK", "row 1", "OK", "tap Import", "pick ExpenseCategoryPickList + (Add Category)",
                 "tap plus.webp", "type InputExpenseCategoryName Fuel", "tap check.webp", "row 2");
             Assert.Contains("picker ExpenseCategoryPickList: Fuel", Phone.Screen);
-            string files = string.Join(";", DataFile("photo2.jpg"), DataFile("notes.txt"), DataFile("photo3.bmp"), DataFile("receipt.png"));
-            string screen = Do("tap Import Receipt Images", files);
+            string files = string.Join(";", DataFile("photo2.jpg"), DataFile("notes.txt"), DataFile("photo3.bmp"), DataFile("gone.jpg"), DataFile("receipt.png"));
+            Assert.Contains("alert \"Group Import\": gone.jpg could not be imported.", Do("tap Import Receipt Images", files));
+            string screen = Do("OK");
             Assert.StartsWith("== Default Group ==", screen);
             Assert.Contains("3.  |", screen);
             Assert.Contains("analytics: GroupImportCompleted {NoOfImagesImported=3}", screen);
