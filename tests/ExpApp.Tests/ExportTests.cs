@@ -61,8 +61,8 @@ namespace ExpApp.Tests
             Assert.Equal(new[]
             {
                 Header,
-                "Travel Trip,12/03/2024,Kedai Maju,Meals,12.5,0.71,lunch team,KedaiMaju12-03-2024_0.png",
-                "Travel Trip,13/03/2024,Cafe Two,No Category,7.25,0,,CafeTwo13-03-2024_1.jpeg",
+                "Travel Trip,12/03/2024,Kedai Maju,Meals,12.5,0.71,lunch team,Kedai-Maju12-03-2024_0.png",
+                "Travel Trip,13/03/2024,Cafe Two,No Category,7.25,0,,Cafe-Two13-03-2024_1.jpeg",
                 "Travel Trip,14/03/2024,No Image Shop,No Category,3,0,,No receipt image"
             }, File.ReadAllLines(Stem + ".csv"));
             Assert.False(File.Exists(Stem + ".pdf"));
@@ -78,7 +78,7 @@ namespace ExpApp.Tests
             Assert.False(File.Exists(Stem + ".csv"));
             Assert.False(File.Exists(Stem + ".pdf"));
             using var zip = ZipFile.OpenRead(Stem + ".zip");
-            Assert.Equal(new[] { "KedaiMaju12-03-2024_0.png", "CafeTwo13-03-2024_1.jpeg", "ExpApp_TravelTrip.csv" }, zip.Entries.Select(e => e.FullName));
+            Assert.Equal(new[] { "Kedai-Maju12-03-2024_0.png", "Cafe-Two13-03-2024_1.jpeg", "ExpApp_TravelTrip.csv" }, zip.Entries.Select(e => e.FullName));
             using (var image = new MemoryStream())
             {
                 zip.Entries[1].Open().CopyTo(image);
@@ -86,8 +86,8 @@ namespace ExpApp.Tests
             }
             string[] csv = new StreamReader(zip.Entries[2].Open()).ReadToEnd().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(4, csv.Length);
-            Assert.EndsWith(",=HYPERLINK(\".\\KedaiMaju12-03-2024_0.png\")", csv[1]);
-            Assert.EndsWith(",=HYPERLINK(\".\\CafeTwo13-03-2024_1.jpeg\")", csv[2]);
+            Assert.EndsWith(",=HYPERLINK(\".\\Kedai-Maju12-03-2024_0.png\")", csv[1]);
+            Assert.EndsWith(",=HYPERLINK(\".\\Cafe-Two13-03-2024_1.jpeg\")", csv[2]);
         }
 
         [Fact]
@@ -126,6 +126,11 @@ namespace ExpApp.Tests
             screen = Export("Entries(csv) & receipts(pdf)");
             Assert.Contains("alert \"Export\": ", screen);
             Assert.DoesNotContain("share", screen);
+
+            // the failed export left no file open: it runs again once the zip's place is free
+            Directory.Delete(stem + ".zip");
+            Do("OK");
+            Assert.Contains("share \"ExpApp Export\": */* " + stem + ".pdf, " + stem + ".csv", Export("Entries(csv) & receipts(pdf)"));
         }
 
         [Fact]
@@ -172,7 +177,7 @@ namespace ExpApp.Tests
             Assert.Equal(new[]
             {
                 Header,
-                "AB,05/01/2024,Ali's Cafe Ltd,Food Drink,10,0.6,xyz,AlisCafeLtd05-01-2024_7.jpg",
+                "AB,05/01/2024,Ali's Cafe Ltd,Food Drink,10,0.6,xyz,Alis-Cafe-Ltd05-01-2024_7.jpg",
                 ",31/12/2024,,,2.75,0,,No receipt image"
             }, File.ReadAllLines(csv));
         }

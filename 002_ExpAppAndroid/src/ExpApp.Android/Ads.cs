@@ -54,7 +54,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }
@@ -92,7 +92,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }
@@ -167,7 +167,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }
@@ -205,7 +205,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }
@@ -243,7 +243,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }
@@ -281,7 +281,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }
@@ -319,7 +319,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }
@@ -357,7 +357,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }
@@ -395,7 +395,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }
@@ -433,7 +433,7 @@ namespace ExpApp.Droid
 
             if (Control == null)
             {
-                CreateView();
+                if (CreateView() == null) return;
                 e.NewElement.HeightRequest = new AdViewRendererHelper().GetAdBannerHeight();
                 SetNativeControl(adView);
             }

@@ -43,7 +43,7 @@ namespace ExpApp.Droid
 
 			if (mimeType == null)
 			{
-				mimeType = "application/octetstream";
+				mimeType = "application/octet-stream";
 			}
 			return mimeType;
 		}
@@ -53,12 +53,14 @@ namespace ExpApp.Droid
 		{
 			successful = true;
 			errorMessage = string.Empty;
+			FileStream outputPDFFile = null, outputZipFile = null;
+			StreamWriter outputTextFile = null;
 
 			try
 			{
 				// Open the output PDF file
 				var pdfDoc = new Document(PageSize.A4);
-				var outputPDFFile = File.Open(pDFFilePath, System.IO.FileMode.Create);
+				outputPDFFile = File.Open(pDFFilePath, System.IO.FileMode.Create);
 				var pdfWriter = PdfWriter.GetInstance(pdfDoc, outputPDFFile);
 				pdfWriter.SetPdfVersion(PdfWriter.PDF_VERSION_1_5);
 				pdfWriter.CompressionLevel = 9;
@@ -67,11 +69,11 @@ namespace ExpApp.Droid
 				Image image;
 
 				// Open the Zip output file
-				var outputZipFile = File.Open(zipFilePath, System.IO.FileMode.Create);
+				outputZipFile = File.Open(zipFilePath, System.IO.FileMode.Create);
 				ZipOutputStream zipOutputStream = new ZipOutputStream(outputZipFile);
 
 				// Write the CSV file column headers
-				var outputTextFile = new StreamWriter(textFilePath);
+				outputTextFile = new StreamWriter(textFilePath);
 				var csvLine = "Group,Date,Merchant,Category,Amount,Tax,Notes,Receipt Image File";
 				outputTextFile.WriteLine(csvLine);
 
@@ -80,7 +82,7 @@ namespace ExpApp.Droid
 
 				foreach (var expenseEntry in expenseEntryList)
 				{
-					var mText = Regex.Replace(expenseEntry.Merchant, @"\W", "");
+					var mText = Regex.Replace(expenseEntry.Merchant, @"[^\w\s]", "");
 					mText = Regex.Replace(mText, @"\s", "-");
 					var expDate = expenseEntry.ExpenseDate.ToString("dd-MM-yyyy");
 
@@ -275,6 +277,9 @@ namespace ExpApp.Droid
 			{
 				errorMessage = ex.Message;
 				successful = false;
+				outputTextFile?.Close();
+				outputZipFile?.Close();
+				outputPDFFile?.Close();
 			}
 		}
 
@@ -313,7 +318,7 @@ namespace ExpApp.Droid
 			else if (outputOption == "CSVPDF")
 			{
 				// Attachment: Share the output text file AND the output PDF file  
-				if (!File.Exists(exportZipFilePath))
+				if (!File.Exists(exportPDFFilePath))
 				{
 					return;
 				}
@@ -348,7 +353,7 @@ namespace ExpApp.Droid
 
 			var sharingIntentChooser = Intent.CreateChooser(sharingIntent, "ExpApp Export");
 			sharingIntentChooser.SetFlags(ActivityFlags.ClearTop);
-			sharingIntentChooser.SetFlags(ActivityFlags.NewTask);
+			sharingIntentChooser.AddFlags(ActivityFlags.NewTask);
 			_context.StartActivity(sharingIntentChooser);
 		}
 
